@@ -4,7 +4,7 @@ namespace check_avira_smc.My {
     internal class MyApplication : Microsoft.VisualBasic.ApplicationServices.ConsoleApplicationBase {
         
         public MyApplication() : 
-                base(Microsoft.VisualBasic.ApplicationServices.AuthenticationMode.Windows) {
+                base() {
         }
     }
 }
