@@ -163,13 +163,13 @@ namespace check_avira_smc
                 {
                     // First run: the current highest Event_ID is stored and the plugin exits OK,
                     // so events already in the database are never reported. Only events added
-                    // after this point count on later runs.
+                    // after this point count on later runs. An empty table stores 0.
                     if (Registry.CurrentUser.OpenSubKey(regSearchString) == null)
                     {
                         cmd.CommandText = "SELECT max(Event_ID) FROM events";
                         RS_check = cmd.ExecuteReader();
                         RS_check.Read();
-                        lastEventID = RS_check.GetInt32(0);
+                        lastEventID = RS_check.IsDBNull(0) ? 0 : RS_check.GetInt32(0);
                         RS_check.Close();
                         Registry.CurrentUser.CreateSubKey(regSearchString);
                         key = Registry.CurrentUser.OpenSubKey(regSearchString, true);
@@ -270,6 +270,7 @@ namespace check_avira_smc
                         // reported again even if a later row throws.
                         key = Registry.CurrentUser.OpenSubKey(regSearchString, true);
                         key.SetValue("LastEventID", eventID);
+                        key.Close();
                     }
                     if (debug) Console.WriteLine("\r\n *** END (" + events.ToString() + " new events in database) ***");
                 }

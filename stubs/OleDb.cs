@@ -103,6 +103,11 @@ namespace System.Data.OleDb
             return reader.GetInt32(ordinal);
         }
 
+        public bool IsDBNull(int ordinal)
+        {
+            return reader.IsDBNull(ordinal);
+        }
+
         public void Close()
         {
             reader.Close();

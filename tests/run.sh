@@ -53,6 +53,10 @@ add "$DB" 1012 2 "Scan slow"
 check alarms 2 "Avira_smc CRITICAL: 3 new Events in database. 2 critical, 0 warning*: Virus found*: Scan failed*| events=3" database="$DB"
 check position-kept 0 "Avira_smc OK: 0 new Events in database. 0 critical, 0 warning | events=0" database="$DB"
 
+# a first run on an empty table initialises too
+newdb "$WORK/empty.db"
+HOME=$WORK/home0 check first-run-empty 0 "Plugin initialising." database="$WORK/empty.db"
+
 # job 6: debug shows the last Event_ID and each new event
 add "$DB" 1001 1 "Update done"
 check debug 0 "Last Event_ID: 4*5 - 1001 - 1 - * - Update done*1 new Events" database="$DB" debug
