@@ -153,7 +153,7 @@ namespace check_avira_smc
                     }
                     // ExitToNagios ends the process, so code after this catch only runs when Open
                     // succeeded.
-                    ExitToNagios(3, "Failed to open database " + database);
+                    ExitToNagios(UNKNOWN, "Failed to open database " + database);
                 }
 
                 OleDbCommand cmd = conn.CreateCommand();
