@@ -82,7 +82,7 @@ namespace check_avira_smc
             OleDbDataReader RS_check;
             OleDbConnection conn;
             RegistryKey key;
-            long events_typ_1009, eventID;
+            long eventType, eventID;
             string SW_return_text, alarmText, perfData, txt, regSearchString, status;
             int events, count_warning, count_critical, eventLevel;
             string query;
@@ -206,7 +206,7 @@ namespace check_avira_smc
                 events = 0;
                 count_critical = 0;
                 count_warning = 0;
-                events_typ_1009 = 0;
+                eventType = 0;
                 eventID = 0;
                 eventLevel = 0;
                 status = null;
@@ -243,22 +243,22 @@ namespace check_avira_smc
                     while (RS_check.Read())
                     {
                         eventID = Conversions.ToLong(RS_check["Event_ID"]);
-                        events_typ_1009 = Conversions.ToLong(RS_check["Event_Type"]);
+                        eventType = Conversions.ToLong(RS_check["Event_Type"]);
                         eventLevel = Conversions.ToInteger(RS_check["Event_Level"]);
                         status = RS_check["Issue_Time2"].ToString();
                         txt = RS_check["Msg"].ToString();
 
-                        if (debug) Console.WriteLine(eventID.ToString() + " - " + events_typ_1009.ToString() + " - " + eventLevel.ToString() + " - " + status + " - " + txt);
+                        if (debug) Console.WriteLine(eventID.ToString() + " - " + eventType.ToString() + " - " + eventLevel.ToString() + " - " + status + " - " + txt);
 
                         // Type 1019 is always critical. Type 1012 is critical only at level 5, and
                         // every other event is counted but raises nothing.
-                        if (events_typ_1009 == 1019)
+                        if (eventType == 1019)
                         {
                             alarmText = alarmText + status + ": " + txt + "\r\n";
                             ReturnCode = CRITICAL;
                             count_critical = count_critical + 1;
                         }
-                        else if (events_typ_1009 == 1012 && eventLevel == 5)
+                        else if (eventType == 1012 && eventLevel == 5)
                         {
                             alarmText = alarmText + status + ": " + txt + "\r\n";
                             ReturnCode = CRITICAL;
