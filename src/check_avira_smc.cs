@@ -83,7 +83,7 @@ namespace check_avira_smc
             OleDbConnection conn;
             RegistryKey key;
             long eventType, eventID;
-            string SW_return_text, alarmText, perfData, txt, regSearchString, status;
+            string SW_return_text, alarmText, perfData, txt, regSearchString, issueTime;
             int events, count_warning, count_critical, eventLevel;
             string query;
             DateTime expiryDate;
@@ -209,7 +209,7 @@ namespace check_avira_smc
                 eventType = 0;
                 eventID = 0;
                 eventLevel = 0;
-                status = null;
+                issueTime = null;
                 txt = null;
 
                 if (licence)
@@ -245,22 +245,22 @@ namespace check_avira_smc
                         eventID = Conversions.ToLong(RS_check["Event_ID"]);
                         eventType = Conversions.ToLong(RS_check["Event_Type"]);
                         eventLevel = Conversions.ToInteger(RS_check["Event_Level"]);
-                        status = RS_check["Issue_Time2"].ToString();
+                        issueTime = RS_check["Issue_Time2"].ToString();
                         txt = RS_check["Msg"].ToString();
 
-                        if (debug) Console.WriteLine(eventID.ToString() + " - " + eventType.ToString() + " - " + eventLevel.ToString() + " - " + status + " - " + txt);
+                        if (debug) Console.WriteLine(eventID.ToString() + " - " + eventType.ToString() + " - " + eventLevel.ToString() + " - " + issueTime + " - " + txt);
 
                         // Type 1019 is always critical. Type 1012 is critical only at level 5, and
                         // every other event is counted but raises nothing.
                         if (eventType == 1019)
                         {
-                            alarmText = alarmText + status + ": " + txt + "\r\n";
+                            alarmText = alarmText + issueTime + ": " + txt + "\r\n";
                             ReturnCode = CRITICAL;
                             count_critical = count_critical + 1;
                         }
                         else if (eventType == 1012 && eventLevel == 5)
                         {
-                            alarmText = alarmText + status + ": " + txt + "\r\n";
+                            alarmText = alarmText + issueTime + ": " + txt + "\r\n";
                             ReturnCode = CRITICAL;
                             count_critical = count_critical + 1;
                         }
