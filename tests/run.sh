@@ -24,7 +24,7 @@ check() {
     fi
 }
 
-# job 5: information
+# Information
 check version 3 "check_avira_smc - 1.6" version
 check usage 3 "check_avira_smc database=<Fullpath>" usage
 check help 3 "timeout  - Seconds before the plugin times out (default = 15)" help
@@ -41,7 +41,7 @@ add() {
         VALUES ($2, $3, strftime('%Y-%m-%d %H:%M:%f', 'now'), strftime('%d.%m.%Y %H:%M:%S', 'now'), '$4')"
 }
 
-# job 1: alarm events on an Access file; the position is kept between runs
+# Alarm events on an Access file; the position is kept between runs
 export HOME=$WORK/home1
 DB=$WORK/ev.db
 newdb "$DB"
@@ -57,11 +57,11 @@ check position-kept 0 "Avira_smc OK: 0 new Events in database. 0 critical, 0 war
 newdb "$WORK/empty.db"
 HOME=$WORK/home0 check first-run-empty 0 "Plugin initialising." database="$WORK/empty.db"
 
-# job 6: debug shows the last Event_ID and each new event
+# Debug shows the last Event_ID and each new event
 add "$DB" 1001 1 "Update done"
 check debug 0 "Last Event_ID: 4*5 - 1001 - 1 - * - Update done*1 new Events" database="$DB" debug
 
-# job 2: SQL Server, whose stand-in is the folder SERVER/INSTANCE holding the catalog
+# SQL Server, whose stand-in is the folder SERVER/INSTANCE holding the catalog
 export HOME=$WORK/home2
 newdb "$WORK/srv/SQLEXPRESS/avira_db"
 add "$WORK/srv/SQLEXPRESS/avira_db" 1001 1 "Update done"
@@ -69,21 +69,21 @@ check sql-first-run 0 "Plugin initialising." "sql=$WORK/srv\SQLEXPRESS" database
 add "$WORK/srv/SQLEXPRESS/avira_db" 1019 1 "Virus found"
 check sql-alarm 2 "1 new Events in database. 1 critical, 0 warning*: Virus found" "sql=$WORK/srv\SQLEXPRESS" database=avira_db
 
-# job 3: licence expiry, read from the sixth word of the latest type-1007 event
+# Licence expiry, read from the sixth word of the latest type-1007 event
 for band in "10 2 CRITICAL" "45 1 WARNING" "90 0 OK"; do
     set -- $band
     add "$DB" 1007 1 "The licence will expire on $(date -d "+$1 days" +%d.%m.%Y) please renew"
     check "licence-$3" "$2" "Avira_smc $3: The licence will expire on * | daysLeft=" database="$DB" licence
 done
 
-# job 4: a query held past the timeout by another sqlite3
+# A query held past the timeout by another sqlite3
 export HOME=$WORK/home4
 (echo "BEGIN EXCLUSIVE;"; sleep 4) | sqlite3 "$DB" &
 sleep 1
 check timeout 3 "UNKNOWN: Plugin terminated. Timeout achieve (1 sec)" database="$DB" timeout=1
 wait
 
-# job 7: errors
+# Errors
 check missing-database 3 "Failed to open database $WORK/none.db" database="$WORK/none.db"
 check no-value 3 "UNKNOWN: Internal Plugin Error." database
 
